@@ -1,0 +1,7 @@
+namespace keymanagerScep
+{
+    interface ILog
+    {
+        void Output(string message);
+    }
+}

@@ -1,0 +1,316 @@
+using System;
+using System.Net;
+using System.Text;
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using Microsoft.Win32;
+using System.Security.Cryptography;
+
+namespace keymanagerScep
+{
+    /// <summary>
+    /// 処理に使う情報
+    /// </summary>
+    /// <remarks>
+    /// 入力JSONデータから処理に使う情報を作る
+    /// </remarks>
+    internal class InputWork
+    {
+        private ILog mLog;
+
+
+        /// <summary>
+        /// 証明書の更新
+        /// </summary>
+        public bool Update { get; private set; }
+
+        /// <summary>
+        /// コンピュータストアを使用
+        /// </summary>
+        public bool UseMachineStore { get; private set; }
+
+        /// <summary>
+        /// 更新元の証明書のThumbprint
+        /// </summary>
+        public string CertId { get; private set; }
+
+        /// <summary>
+        /// SCEPサーバURL
+        /// </summary>
+        public string Url { get; private set; }
+
+        /// <summary>
+        /// POST送信
+        /// </summary>
+        /// <remarks>
+        /// falseの場合、GET送信
+        /// </remarks>
+        public bool UsePost { get; private set; }
+
+        /// <summary>
+        /// 通信プロキシ情報
+        /// </summary>
+        public ProxyWork Proxy { get; private set; }
+
+        /// <summary>
+        /// 通信で使うTLSのバージョン
+        /// </summary>
+        public System.Net.SecurityProtocolType Tls { get; private set; }
+
+        /// <summary>
+        /// 鍵長(RSA)
+        /// </summary>
+        public uint KeySize { get; private set; }
+
+        /// <summary>
+        /// 鍵タイプ(RSAのみ)
+        /// </summary>
+        public string KeyType { get; private set; }
+
+        /// <summary>
+        /// 鍵用途
+        /// </summary>
+        public uint KeyUsage { get; private set; }
+
+        /// <summary>
+        /// 証明書情報(リクエストデータ)
+        /// </summary>
+        public string Subject { get; private set; }
+
+        /// <summary>
+        /// 証明書情報(SANの拡張フィールド)
+        /// </summary>
+        /// <remarks>
+        /// Key: SANのフィールド名コード
+        /// Value: SANのフィールド値
+        /// </remarks>
+        public Dictionary<string, string> SubjectAltNameDic { get; private set; }
+
+        /// <summary>
+        /// 証明書情報(SMimeCapabilityの拡張フィールド)
+        /// </summary>
+        /// <remarks>
+        /// Ket: オブジェクト識別子
+        /// Value: ビット数(nullの場合、ビット数を付けない)
+        /// </remarks>
+        public Dictionary<string, int?> SMimeCapDic { get; private set; }
+
+        /// <summary>
+        /// PKIOperationのパラメータ
+        /// </summary>
+        public string Challenge { get; private set; }
+
+        /// <summary>
+        /// ログファイル
+        /// </summary>
+        public string LogPath { get; private set; }
+
+        /// <summary>
+        /// ログ出力
+        /// </summary>
+        public ILog Log { set => mLog = value; }
+
+        public string CryptoProviderName { get; private set; }
+        public int CryptoProviderType { get; private set; }
+
+        public bool Debug { get; private set; }
+        public bool CheckServerCert { get; private set; }
+
+        /// <summary>
+        /// SSL/TLS有効
+        /// </summary>
+        public bool IsHttpsUrl { get; private set; }
+
+        /// <summary>
+        /// 入力した情報に空きがないかチェック
+        /// </summary>
+        /// <param name="jsonObj">入力情報</param>
+        /// <param name="cryptoProviderType">Type値</param>
+        /// <returns>処理結果</returns>
+        private Error CheckData(dynamic jsonObj, int? cryptoProviderType)
+        {
+            // 鍵タイプのチェック
+            if (string.Compare((string)jsonObj.keyType, "RSA", true) != 0)
+            {
+                mLog?.Output("Not supported key type.");
+                return Error.IncorrectInput;
+            }
+            // URLのチェック
+            if (string.IsNullOrEmpty((string)jsonObj.url))
+            {
+                mLog?.Output("Incorrect EPS URL.");
+                return Error.UrlEmpty;
+            }
+            // URLのProtocolチェック
+            var eps = new Uri((string)jsonObj.url);
+            if (string.Compare(eps.Scheme, "https", true) == 0)
+            {
+                // SSL/TLSではTLSの指定を整数してチェック
+                // ※ プロトコルバージョンを指定した文字列を列挙型へ変換してのチェックはMono環境で正しく動作
+                // 　しない可能性があるため
+                if (!Enum.IsDefined(typeof(SecurityProtocolType), (SecurityProtocolType)jsonObj.tls))
+                {
+                    return Error.IncorrectTlsValue;
+                }
+            }
+            // 暗号プロバイダのチェック
+            if (!(bool)jsonObj.update)
+            {
+                const string StoreRegKey = @"SOFTWARE\Microsoft\Cryptography\Defaults\Provider";
+                if (!Array.Exists<string>(Registry.LocalMachine.OpenSubKey(StoreRegKey).GetSubKeyNames(),
+                    p => p == (string)jsonObj.cryptoProvider))
+                {
+                    return Error.NotFoundCryptoProvider;
+                }
+                if (cryptoProviderType == null)
+                {
+                    return Error.NotFoundCryptoProviderInfo;
+                }
+            }
+            return Error.Success;
+        }
+
+        /// <summary>
+        /// CryptoProviderのType値を取得
+        /// </summary>
+        /// <param name="providerName">CryptoProvider名</param>
+        public int? GetCryptoProviderType(string providerName)
+        {
+            var type = (int?)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography\Defaults\Provider\" + providerName, "Type", null);
+
+            return type;
+        }
+
+        /// <summary>
+        /// 省略された入力情報に既定値を設定
+        /// </summary>
+        public void InitInput(dynamic jsonObj)
+        {
+            jsonObj.tls = jsonObj.tls ?? SecurityProtocolType.SystemDefault;
+            jsonObj.cryptoProvider = jsonObj.cryptoProvider ?? "Microsoft Enhanced RSA and AES Cryptographic Provider";
+            jsonObj.debug = jsonObj.debug ?? false;
+        }
+
+
+        /// <summary>
+        /// 入力情報から画面表示の情報を作成
+        /// </summary>
+        /// <param name="u8Json">入力情報</param>
+        /// <returns>処理結果</returns>
+        public Error Parse(byte[] u8Json)
+        {
+            // UTF-8をANSIに変換
+            var ansiJson = Encoding.Convert(Encoding.UTF8, Encoding.Default, u8Json);
+
+            dynamic json = JObject.Parse(Encoding.Default.GetString(ansiJson));
+
+            InitInput(json);
+            var cryptoType = GetCryptoProviderType((string)json.cryptoProvider);
+            Error result = CheckData(json, cryptoType);
+            if (result != Error.Success)
+            {
+                return result;
+            }
+
+            Update = json.update;
+            UseMachineStore = json.useLocalMachineStore;
+
+
+            //### 証明書ID
+            CertId = json["certificate id"] == null ? null : ((string)json["certificate id"]).Replace(" ", "");
+
+            //### SCEPサーバURL
+            Url = json.url;
+            IsHttpsUrl = string.Compare(new Uri(Url).Scheme, "https", true) == 0;
+            UsePost = json.usePost;
+
+            //### プロキシサーバ
+            LogPath = json.log;
+
+            Proxy = new ProxyWork((bool)json.proxy.enable,
+                (string)json.proxy.host, (string)json.proxy.user, (string)json.proxy.password);
+
+            this.Tls = (SecurityProtocolType)json.tls;
+            this.KeySize = json.keySize;
+            this.KeyType = json.keyType;
+            this.KeyUsage = json.keyUsage;
+            this.Subject = ((string)json.subject).Replace("S=", "ST=");
+            this.SubjectAltNameDic = new Dictionary<string, string>();
+            foreach (var item in json.subjectAltName)
+            {
+                foreach (var subitem in ((JObject)item).Properties())
+                {
+                    this.SubjectAltNameDic.Add(subitem.Name, (string)subitem.Value);
+                }
+            }
+
+            this.SMimeCapDic = new Dictionary<string, int?>();
+            if (json.smcaps != null)
+            {
+                if ((bool)json.smcaps.enable && json.smcaps.smcap != null)
+                {
+                    foreach (var item in json.smcaps.smcap)
+                    {
+                        var jsmcap = (JObject)item;
+
+                        string oid = null;
+                        int? bitcnt = null;
+
+                        foreach (var subitem in jsmcap.Properties())
+                        {
+                            if (subitem.Name == "oid") oid = (string)subitem.Value;
+                            else if (subitem.Name == "bitCount" && (int)subitem.Value > 0) bitcnt = (int)subitem.Value;
+                        }
+                        if (oid != null)
+                        {
+                            this.SMimeCapDic.Add(oid, bitcnt);
+                        }
+                    }
+                }
+            }
+            this.Challenge = (string)json.challenge;
+
+            if (!this.Update)
+            {
+                this.CryptoProviderName = (string)json.cryptoProvider;
+                this.CryptoProviderType = (int)cryptoType;
+            }
+
+            this.CheckServerCert = (bool)json.checkServerCertificate;
+            this.Debug = (bool)json.debug;
+
+            return Error.Success;
+        }
+
+        /// <summary>
+        /// プロキシ情報
+        /// </summary>
+        public struct ProxyWork
+        {
+            /// <summary>
+            /// プロキシを使用
+            /// </summary>
+            public bool Enabled { get; }
+            /// <summary>
+            /// プロキシサーバ
+            /// </summary>
+            public string Host { get; }
+            /// <summary>
+            /// プロキシサーバ実行ユーザ
+            /// </summary>
+            public string User { get; }
+            /// <summary>
+            /// プロキシサーバのパスワード
+            /// </summary>
+            public string Pwd { get; }
+
+            public ProxyWork(bool enabled, string host, string user, string pwd)
+            {
+                this.Enabled = enabled;
+                this.Host = host;
+                this.User = user;
+                this.Pwd = pwd;
+            }
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+
+namespace keymanagerScep
+{
+    class Subject
+    {
+        public string CN
+        {
+            get; set;
+        }
+        public string OU
+        {
+            get; set;
+        }
+        public string O
+        {
+            get; set;
+        }
+        public string ST
+        {
+            get; set;
+        }
+        public string L
+        {
+            get; set;
+        }
+        public string C
+        {
+            get; set;
+        }
+
+        public string GetDN()
+        {
+            var sb = new List<string>();
+            if(!string.IsNullOrEmpty(this.C))
+                sb.Add("C=" + C);
+            if (!string.IsNullOrEmpty(this.ST))
+                sb.Add("ST=" + ST);
+            if (!string.IsNullOrEmpty(this.L))
+                sb.Add("L=" + L);
+            if (!string.IsNullOrEmpty(this.O))
+                sb.Add("O=" + O);
+            if (!string.IsNullOrEmpty(this.OU))
+                sb.Add("OU=" + OU);
+            if (!string.IsNullOrEmpty(this.CN))
+                sb.Add("CN=" + CN);
+
+            var join = string.Join(", ", sb);
+            return join;
+        }
+
+        public Subject(Dictionary<string, string> subject)
+        {
+            var insensitive = new Dictionary<string, string>(subject, StringComparer.OrdinalIgnoreCase);
+            this.CN = insensitive.ContainsKey("CN") ? insensitive["CN"] : "";
+            this.OU = insensitive.ContainsKey("OU") ? insensitive["OU"] : "";
+            this.O = insensitive.ContainsKey("O") ? insensitive["O"] : "";
+            this.ST = insensitive.ContainsKey("ST") ? insensitive["ST"] : "";
+            this.L = insensitive.ContainsKey("L") ? insensitive["L"] : "";
+            this.C = insensitive.ContainsKey("C") ? insensitive["C"] : "";
+        }
+    }
+
+    /// <summary>
+    /// SANのKey
+    /// </summary>
+    enum SubjectAlternativeNameKey
+    {
+        OtherName = 0,
+        Rfc822Name = 1,
+    }
+}

@@ -61,7 +61,7 @@ namespace keymanagerScep
             var attr1 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.2"), new DerSet(new DerPrintableString("19")));
             var attr2 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.7"), new DerSet(new DerPrintableString(transactionId)));
             var attr3 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.5"), new DerSet(new DerOctetString(senderNonce)));
-            var attrTable = new AttributeTable(new Asn1EncodableVector(attr1, attr2, attr3));
+            var attrTable = new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector(attr1, attr2, attr3));
 
             var generator = new CmsSignedDataGenerator();
             generator.AddSigner(keyPair.Private, selfSignedCertificate, CmsSignedDataGenerator.DigestSha1, attrTable, null);

@@ -64,6 +64,77 @@ namespace keymanagerScep
         }
     }
 
+    class SubjectAlternativeNames
+    {
+        public string IpAddress
+        {
+            get; set;
+        }
+        public string OtherName
+        {
+            get; set;
+        }
+        public string Rfc822Name
+        {
+            get; set;
+        }
+
+        public SubjectAlternativeNames(Dictionary<string, string> subjectAltName)
+        {
+            var insensitive = new Dictionary<string, string>(subjectAltName, StringComparer.OrdinalIgnoreCase);
+            this.IpAddress = insensitive.ContainsKey("IpAddress") ? insensitive["IpAddress"] : "";
+            this.OtherName = insensitive.ContainsKey("OtherName") ? insensitive["OtherName"] : "";
+            this.Rfc822Name = insensitive.ContainsKey("Rfc822Name") ? insensitive["Rfc822Name"] : "";
+        }
+    }
+
+    /// <summary>
+    /// SCEPで申請する証明書の情報
+    /// </summary>
+    class ScepCertConfig
+    {
+        public Subject Subject
+        {
+            get; set;
+        }
+        public RSACryptoServiceProvider scepCert
+        {
+            get; set;
+        }
+        public uint KeyUsage
+        {
+            get; set;
+        }
+        public string IpAddress
+        {
+            get; set;
+        }
+        public string RFC822Name
+        {
+            get; set;
+        }
+        public string OtherName
+        {
+            get; set;
+        }
+        public string Url
+        {
+            get; set;
+        }
+        public string ByodMachineName
+        {
+            get; set;
+        }
+        public string KeyCANickName
+        {
+            get; set;
+        }
+        public string caCert
+        {
+            get; set;
+        }
+    }
+
     /// <summary>
     /// SANのKey
     /// </summary>
@@ -71,5 +142,6 @@ namespace keymanagerScep
     {
         OtherName = 0,
         Rfc822Name = 1,
+        IpAddress = 7,
     }
 }

@@ -49,7 +49,7 @@ namespace keymanagerScep
                 }
                 log.Output("outBufferSize is " + outSize);
 
-                var inputWorker = new InputWork();
+                var inputWorker = new InputWork { Log = log };
                 var result = inputWorker.RetrieveRequestContent(methodId, inJson);
                 if (result != Error.Success)
                 {
@@ -104,7 +104,6 @@ namespace keymanagerScep
                     }
                     log.Output("completed acquiring RSA parameters from the adjuster computer. PublicKey:" + rsaCryptoServiceProvider.ToXmlString(false));
                 }
-                var certId = rsaCryptoServiceProvider.CspKeyContainerInfo.UniqueKeyContainerName;
 
                 var config = new ScepCertConfig
                 {
@@ -119,8 +118,6 @@ namespace keymanagerScep
                     KeyCANickName = inputWorker.KeyCANickName,
                     caCert = inputWorker.CaCert.Value,
                 };
-
-                var output = OutputWork.MakeResult(certId);
 
                 // サーバー証明書チェックをしない場合は、チェックを無効化します。
                 ServicePointManager.ServerCertificateValidationCallback =
@@ -172,10 +169,10 @@ namespace keymanagerScep
                         log.Output("Cs certificate does not have subject key identifier.");
                         return (uint)Error.ImportCertFailed;
                     }
-                    var subjectKeyIdentifierByte = (Asn1OctetString.GetInstance(Asn1OctetString.FromByteArray(caSubjectKeyIdentifier.GetOctets()).GetOctets())).GetOctets();
+                    var subjectKeyIdentifierByte = (Asn1OctetString.GetInstance(Asn1OctetString.FromByteArray(caSubjectKeyIdentifier.GetOctets()))).GetOctets();
                     // RFC 5280 4.2.1.2
                     var sha1 = new SHA1Managed();
-                    var caHashIdentifier = sha1.ComputeHash(caX509Cert.GetPublicKey().GetEncoded());
+                    var caHashIdentifier = sha1.ComputeHash(caX509Cert.CertificateStructure.SubjectPublicKeyInfo.PublicKeyData.GetBytes());
                     log.Output(string.Format("Subject Key Identifier:{0}, hash of public key:{1}", BitConverter.ToString(subjectKeyIdentifierByte), BitConverter.ToString(caHashIdentifier)));
                     var mismatch = subjectKeyIdentifierByte.Length != caHashIdentifier.Length;
                     if (!mismatch)
@@ -195,7 +192,6 @@ namespace keymanagerScep
                     out outSizeResult,
                     outSize,
                     outBuffer,
-                    output,
                     config);
             }
             catch (Exception ex)

@@ -9,6 +9,10 @@ namespace keymanagerScep
     public static string DefaultFileName = "KeyManagerScep.LOG";
 
     private StreamWriter swLog;
+    // ストリームを持たず、LogWorkのログファイルへ都度出力する
+    public Log()
+    {
+    }
     public Log(string filePath)
     {
       var logDir = Path.GetDirectoryName(filePath);
@@ -30,6 +34,14 @@ namespace keymanagerScep
     }
     public void Output(string message)
     {
+      if (swLog == null)
+      {
+        if (LogWork.Instance.LogPath != null)
+        {
+          OutputToDefaultLog(LogWork.Instance.LogPath, message);
+        }
+        return;
+      }
       swLog.WriteLine(FormatMessage(message));
     }
     public void Debug(string message)

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
@@ -45,7 +46,7 @@ namespace keymanagerScep
         /// <remarks>
         /// falseの場合、GET送信
         /// </remarks>
-        public bool UsePost { get; private set; }
+        public bool PreferPost { get; private set; }
 
         /// <summary>
         /// 通信プロキシ情報
@@ -75,7 +76,7 @@ namespace keymanagerScep
         /// <summary>
         /// 証明書情報(リクエストデータ)
         /// </summary>
-        public string Subject { get; private set; }
+        public Subject Subject { get; private set; }
 
         /// <summary>
         /// 証明書情報(SANの拡張フィールド)
@@ -85,6 +86,11 @@ namespace keymanagerScep
         /// Value: SANのフィールド値
         /// </remarks>
         public Dictionary<string, string> SubjectAltNameDic { get; private set; }
+
+        /// <summary>
+        /// 証明書情報(SAN)
+        /// </summary>
+        public SubjectAlternativeNames SubjectAlternativeNames { get; private set; }
 
         /// <summary>
         /// 証明書情報(SMimeCapabilityの拡張フィールド)
@@ -120,6 +126,35 @@ namespace keymanagerScep
         /// SSL/TLS有効
         /// </summary>
         public bool IsHttpsUrl { get; private set; }
+
+        /// <summary>
+        /// CA証明書(Base64のDER)
+        /// </summary>
+        /// <remarks>
+        /// Valueは入力にない場合、null
+        /// </remarks>
+        public dynamic CaCert { get; private set; }
+
+        public string PublicExponent { get; private set; }
+        public string UserAgent { get; private set; }
+        public string KeyCANickName { get; private set; }
+        public string ByodMachineName { get; private set; }
+
+        /// <summary>
+        /// 入力JSONを解析し、TLSのバージョンを設定
+        /// </summary>
+        /// <param name="methodId">メソッド識別子</param>
+        /// <param name="inJson">入力情報</param>
+        /// <returns>処理結果</returns>
+        public Error RetrieveRequestContent(uint methodId, string inJson)
+        {
+            var result = Parse(Encoding.UTF8.GetBytes(inJson));
+            if (result == Error.Success && IsHttpsUrl)
+            {
+                ServicePointManager.SecurityProtocol = Tls;
+            }
+            return result;
+        }
 
         /// <summary>
         /// 入力した情報に空きがないかチェック
@@ -222,7 +257,7 @@ namespace keymanagerScep
             //### SCEPサーバURL
             Url = json.url;
             IsHttpsUrl = string.Compare(new Uri(Url).Scheme, "https", true) == 0;
-            UsePost = json.usePost;
+            PreferPost = json.usePost;
 
             //### プロキシサーバ
             LogPath = json.log;
@@ -234,7 +269,7 @@ namespace keymanagerScep
             this.KeySize = json.keySize;
             this.KeyType = json.keyType;
             this.KeyUsage = json.keyUsage;
-            this.Subject = ((string)json.subject).Replace("S=", "ST=");
+            this.Subject = new Subject(((JObject)json.subject).ToObject<Dictionary<string, string>>());
             this.SubjectAltNameDic = new Dictionary<string, string>();
             foreach (var item in json.subjectAltName)
             {
@@ -243,6 +278,7 @@ namespace keymanagerScep
                     this.SubjectAltNameDic.Add(subitem.Name, (string)subitem.Value);
                 }
             }
+            this.SubjectAlternativeNames = new SubjectAlternativeNames(this.SubjectAltNameDic);
 
             this.SMimeCapDic = new Dictionary<string, int?>();
             if (json.smcaps != null)
@@ -269,6 +305,11 @@ namespace keymanagerScep
                 }
             }
             this.Challenge = (string)json.challenge;
+            this.CaCert = new JValue((string)json.caCert);
+            this.PublicExponent = (string)json.publicExponent;
+            this.UserAgent = (string)json.userAgent;
+            this.KeyCANickName = (string)json.keyCANickName;
+            this.ByodMachineName = (string)json.byodMachineName;
 
             if (!this.Update)
             {
@@ -279,6 +320,66 @@ namespace keymanagerScep
             this.CheckServerCert = (bool)json.checkServerCertificate;
             this.Debug = (bool)json.debug;
 
+            return Error.Success;
+        }
+
+        /// <summary>
+        /// CSRをSCEPサーバへ送信し、発行された証明書をインストールする
+        /// </summary>
+        /// <param name="outSizeResult">[OUT]outBufferへ出力したサイズ</param>
+        /// <param name="outSize">outBufferのメモリサイズ</param>
+        /// <param name="outBuffer">出力先</param>
+        /// <param name="config">申請する証明書の情報</param>
+        /// <returns>処理結果</returns>
+        public Error SendCsr(out uint outSizeResult, uint outSize, IntPtr outBuffer, ScepCertConfig config)
+        {
+            outSizeResult = 0;
+            var csr = new CSRSetting
+            {
+                KeySize = this.KeySize,
+                KeyUsage = config.KeyUsage,
+                Subject = config.Subject.GetDN(),
+                ChallengeKey = this.Challenge,
+                SMimeCapability = this.SMimeCapDic,
+                SubjectAlternativeName = new List<SubjectAlternativeName>(),
+            };
+            var sans = new Dictionary<SubjectAlternativeNameKey, string>
+            {
+                { SubjectAlternativeNameKey.OtherName, config.OtherName },
+                { SubjectAlternativeNameKey.Rfc822Name, config.RFC822Name },
+                { SubjectAlternativeNameKey.IpAddress, config.IpAddress },
+            };
+            foreach (var san in sans)
+            {
+                if (!string.IsNullOrEmpty(san.Value))
+                {
+                    csr.SubjectAlternativeName.Add(new SubjectAlternativeName { Key = san.Key, Value = san.Value });
+                }
+            }
+            var action = new ScepClientCertAction(config.Url, PreferPost, config.caCert ?? CaCertWork.DownloadedCaCert)
+            {
+                Rsa = config.scepCert,
+                Proxy = Proxy,
+                UserAgent = UserAgent,
+                Log = mLog,
+                CSR = csr,
+            };
+            var connection = new Connection(new Log());
+            var response = connection.DoFormAction(action);
+            if (response == null)
+            {
+                return CaCertWork.GetConnectionError(connection, Error.PublicCertScepFailed);
+            }
+
+            var certWork = new CertificateWork { Log = new Log() };
+            var thumbprint = certWork.ImportX509Cert(Convert.FromBase64String(response.Body), config.scepCert, CertificateStore.SelfSignedCertificateKeyPair.Private);
+            if (thumbprint == null || !certWork.InstallCert(UseMachineStore))
+            {
+                return Error.ImportCertFailed;
+            }
+            var output = OutputWork.MakeResult(thumbprint);
+            outSizeResult = Math.Min((uint)output.Length, outSize);
+            Marshal.Copy(output, 0, outBuffer, (int)outSizeResult);
             return Error.Success;
         }
 
@@ -310,6 +411,14 @@ namespace keymanagerScep
                 this.Host = host;
                 this.User = user;
                 this.Pwd = pwd;
+            }
+
+            /// <summary>
+            /// SCEPアクションのプロキシ(使用しない場合、null)
+            /// </summary>
+            public static implicit operator Tuple<string, string, string>(ProxyWork proxy)
+            {
+                return proxy.Enabled ? Tuple.Create(proxy.Host, proxy.User, proxy.Pwd) : null;
             }
         }
     }

@@ -29,7 +29,20 @@ namespace keymanagerScep
             {
                 return GetConnectionError(connection, Error.DownloadCaCertScepFailed);
             }
-            var caCert = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(response.Body));
+            X509Certificate caCert;
+            try
+            {
+                caCert = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(response.Body));
+            }
+            catch (CertificateException)
+            {
+                caCert = null;
+            }
+            if (caCert == null)
+            {
+                log("The response is not a CA certificate.");
+                return Error.DownloadCaCertScepFailed;
+            }
             try
             {
                 caCert.CheckValidity();

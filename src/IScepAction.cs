@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net.Security;
 
 namespace keymanagerScep
 {
@@ -10,5 +11,6 @@ namespace keymanagerScep
         string GetUrl();
         string GetUserAgent();
         bool GetProxy(out string host, out string user, out string password);
+        RemoteCertificateValidationCallback ServerCertificateValidationCallback { get; }
     }
 }

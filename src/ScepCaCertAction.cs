@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Security;
 
 namespace keymanagerScep
 {
@@ -12,6 +13,8 @@ namespace keymanagerScep
         private readonly bool mUserPost;
 
         public Tuple<string, string, string> Proxy { get; set; }
+
+        public RemoteCertificateValidationCallback ServerCertificateValidationCallback { get; set; }
 
         public ScepCaCertAction(string url, bool post)
         {

@@ -14,6 +14,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Security;
@@ -35,6 +36,7 @@ namespace keymanagerScep
         }
         public CSRSetting CSR { get; set; }
         public Tuple<string, string, string> Proxy { get; set; }
+        public RemoteCertificateValidationCallback ServerCertificateValidationCallback { get; set; }
         private readonly bool mUsePost;
 
         public ScepClientCertAction(string url, bool post, string caCert)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Security;
 using System.Security.Cryptography;
 
 namespace keymanagerScep
@@ -130,6 +131,10 @@ namespace keymanagerScep
             get; set;
         }
         public string caCert
+        {
+            get; set;
+        }
+        public RemoteCertificateValidationCallback ServerCertificateValidationCallback
         {
             get; set;
         }

@@ -120,7 +120,7 @@ namespace keymanagerScep
                 };
 
                 // サーバー証明書チェックをしない場合は、チェックを無効化します。
-                ServicePointManager.ServerCertificateValidationCallback =
+                config.ServerCertificateValidationCallback =
                     delegate (object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
                         System.Security.Cryptography.X509Certificates.X509Chain chain,
                         SslPolicyErrors sslPolicyErrors)
@@ -145,7 +145,8 @@ namespace keymanagerScep
                         new ScepCaCertAction(config.Url, inputWorker.PreferPost)
                         {
                             Proxy = inputWorker.Proxy,
-                            UserAgent = inputWorker.UserAgent
+                            UserAgent = inputWorker.UserAgent,
+                            ServerCertificateValidationCallback = config.ServerCertificateValidationCallback
                         });
 
                     if (res != Error.Success)

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -113,15 +114,18 @@ namespace keymanagerScep.Tests
         }
 
         [Theory]
-        [InlineData((uint)Error.DownloadCaCertScepFailed, "http", false)]
-        [InlineData((uint)Error.ServerCertValidationCheckError, "https", true)]
-        public void ConnectionErrorsReturnTheirCodes(uint expected, string scheme, bool tls)
+        [InlineData((uint)Error.DownloadCaCertScepFailed, "http", false, false)]
+        [InlineData((uint)Error.ServerCertValidationCheckError, "https", true, true)]
+        [InlineData((uint)Error.DownloadCaCertScepFailed, "https", true, false)]
+        public void ConnectionErrorsReturnTheirCodes(uint expected, string scheme, bool tls, bool checkServerCertificate)
         {
             var request = Request("Connection Error");
             request["url"] = scheme + "://127.0.0.1:" + (tls ? server.TlsPort : ScepServerFixture.FreePort()) + "/scep";
             request["tls"] = 3072;
-            request["checkServerCertificate"] = tls;
+            request["checkServerCertificate"] = checkServerCertificate;
             Assert.Equal(expected, KeyManagerProcess(request, out _));
+            // サーバー証明書チェックの無効化はこの呼び出しの通信だけ
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
         }
     }
 }

@@ -81,6 +81,7 @@ namespace keymanagerScep
       catch (System.Exception ex)
       {
         mLog?.Output($"Failed to install client certificate.({ex.Message})");
+        return false;
       }
       finally
       {

@@ -40,6 +40,7 @@ namespace keymanagerScep
           var srcData = Encoding.ASCII.GetBytes(send_str);
           webReq = CreateHttpWebRequest(action.GetUrl(), proxyObj);
           webReq.UserAgent = action.GetUserAgent();
+          webReq.ServerCertificateValidationCallback = action.ServerCertificateValidationCallback;
           webReq.Method = "POST";
           webReq.ContentType = "application/x-www-form-urlencoded";
           webReq.ContentLength = srcData.Length;
@@ -53,6 +54,7 @@ namespace keymanagerScep
         {
           webReq = CreateHttpWebRequest(String.Format("{0}?{1}", action.GetUrl(), send_str), proxyObj);
           webReq.UserAgent = action.GetUserAgent();
+          webReq.ServerCertificateValidationCallback = action.ServerCertificateValidationCallback;
           webReq.Method = "GET";
         }
 

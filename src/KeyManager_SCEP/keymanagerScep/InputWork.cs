@@ -361,6 +361,7 @@ namespace keymanagerScep
                 Rsa = config.scepCert,
                 Proxy = Proxy,
                 UserAgent = UserAgent,
+                ServerCertificateValidationCallback = config.ServerCertificateValidationCallback,
                 Log = mLog,
                 CSR = csr,
             };

@@ -30,10 +30,10 @@ namespace keymanagerScep
           certCollection.Import(recData);
         }
 
-        foreach (var X509Cert in certCollection)
+        foreach (var cert in certCollection)
         {
-          mLog?.Output($"Certificate subject: {X509Cert.Subject}");
-          foreach (var ext in X509Cert.Extensions)
+          mLog?.Output($"Certificate subject: {cert.Subject}");
+          foreach (var ext in cert.Extensions)
           {
             if (ext.Oid.Value == "2.5.29.37")
             {
@@ -42,7 +42,7 @@ namespace keymanagerScep
               {
                 if (ekuOid.Value == "1.3.6.1.5.5.7.3.2")
                 {
-                  this.X509Cert = X509Cert;
+                  this.X509Cert = cert;
                   this.X509Cert.PrivateKey = privateKey;
                   return this.X509Cert.Thumbprint;   // 2018.08.06: Thunprintを返すように変更
                 }

@@ -358,7 +358,7 @@ namespace keymanagerScep
             }
             var action = new ScepClientCertAction(config.Url, PreferPost, config.caCert ?? CaCertWork.DownloadedCaCert)
             {
-                Rsa = config.scepCert,
+                Rsa = config.Rsa,
                 Proxy = Proxy,
                 UserAgent = UserAgent,
                 ServerCertificateValidationCallback = config.ServerCertificateValidationCallback,
@@ -373,7 +373,7 @@ namespace keymanagerScep
             }
 
             var certWork = new CertificateWork { Log = new Log() };
-            var thumbprint = certWork.ImportX509Cert(Convert.FromBase64String(response.Body), config.scepCert, CertificateStore.SelfSignedCertificateKeyPair.Private);
+            var thumbprint = certWork.ImportX509Cert(Convert.FromBase64String(response.Body), config.Rsa, CertificateStore.SelfSignedCertificateKeyPair.Private);
             if (thumbprint == null || !certWork.InstallCert(UseMachineStore))
             {
                 return Error.ImportCertFailed;

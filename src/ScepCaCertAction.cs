@@ -10,7 +10,7 @@ namespace keymanagerScep
 
         public string Url { get; }
 
-        private readonly bool mUserPost;
+        private readonly bool mUsePost;
 
         public Tuple<string, string, string> Proxy { get; set; }
 
@@ -19,7 +19,7 @@ namespace keymanagerScep
         public ScepCaCertAction(string url, bool post)
         {
             Url = url;
-            mUserPost = post;
+            mUsePost = post;
         }
 
         public Dictionary<string, string> GetParameters()
@@ -58,7 +58,7 @@ namespace keymanagerScep
 
         public bool UsePost()
         {
-            return mUserPost;
+            return mUsePost;
         }
     }
 }

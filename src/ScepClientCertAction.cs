@@ -60,10 +60,10 @@ namespace keymanagerScep
             var senderNonce = new byte[16];
             RandomNumberGenerator.Create().GetBytes(senderNonce);
 
-            var attr1 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.2"), new DerSet(new DerPrintableString("19")));
-            var attr2 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.7"), new DerSet(new DerPrintableString(transactionId)));
-            var attr3 = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.5"), new DerSet(new DerOctetString(senderNonce)));
-            var attrTable = new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector(attr1, attr2, attr3));
+            var messageTypeAttr = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.2"), new DerSet(new DerPrintableString("19")));
+            var transactionIdAttr = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.7"), new DerSet(new DerPrintableString(transactionId)));
+            var senderNonceAttr = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("2.16.840.1.113733.1.9.5"), new DerSet(new DerOctetString(senderNonce)));
+            var attrTable = new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector(messageTypeAttr, transactionIdAttr, senderNonceAttr));
 
             var generator = new CmsSignedDataGenerator();
             generator.AddSigner(keyPair.Private, selfSignedCertificate, CmsSignedDataGenerator.DigestSha1, attrTable, null);
@@ -202,13 +202,13 @@ namespace keymanagerScep
             var bcParameter = new RsaKeyParameters(false, new BigInteger(1, parameter.Modulus), new BigInteger(1, parameter.Exponent));
             var csr = new Pkcs10CertificationRequest(new RsaSignatureFactory(Rsa), new X509Name(CSR.Subject), bcParameter, GenerateAttrs(CSR));
 
-            var binCert = csr.GetDerEncoded();
-            var corGen = new CmsEnvelopedDataGenerator();
-            var binCaCert = new CmsProcessableByteArray(binCert);
+            var binCsr = csr.GetDerEncoded();
+            var envelopedGen = new CmsEnvelopedDataGenerator();
+            var csrContent = new CmsProcessableByteArray(binCsr);
             var cert = CaCertX509 ?? (new X509CertificateParser()).ReadCertificates(System.Convert.FromBase64String(CaCert)).Cast<X509Certificate>().First();
-            corGen.AddKeyTransRecipient(cert);
-            var caCert = corGen.Generate(binCaCert, CmsEnvelopedGenerator.DesEde3Cbc);
-            return Sign(caCert.GetEncoded());
+            envelopedGen.AddKeyTransRecipient(cert);
+            var envelopedData = envelopedGen.Generate(csrContent, CmsEnvelopedGenerator.DesEde3Cbc);
+            return Sign(envelopedData.GetEncoded());
         }
 
         public Dictionary<string, string> GetParameters()

@@ -35,21 +35,21 @@ namespace keymanagerScep
 
         public string GetDN()
         {
-            var sb = new List<string>();
+            var parts = new List<string>();
             if(!string.IsNullOrEmpty(this.C))
-                sb.Add("C=" + C);
+                parts.Add("C=" + C);
             if (!string.IsNullOrEmpty(this.ST))
-                sb.Add("ST=" + ST);
+                parts.Add("ST=" + ST);
             if (!string.IsNullOrEmpty(this.L))
-                sb.Add("L=" + L);
+                parts.Add("L=" + L);
             if (!string.IsNullOrEmpty(this.O))
-                sb.Add("O=" + O);
+                parts.Add("O=" + O);
             if (!string.IsNullOrEmpty(this.OU))
-                sb.Add("OU=" + OU);
+                parts.Add("OU=" + OU);
             if (!string.IsNullOrEmpty(this.CN))
-                sb.Add("CN=" + CN);
+                parts.Add("CN=" + CN);
 
-            var join = string.Join(", ", sb);
+            var join = string.Join(", ", parts);
             return join;
         }
 
@@ -98,7 +98,7 @@ namespace keymanagerScep
         {
             get; set;
         }
-        public RSACryptoServiceProvider scepCert
+        public RSACryptoServiceProvider Rsa
         {
             get; set;
         }

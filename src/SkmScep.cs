@@ -27,7 +27,7 @@ namespace keymanagerScep
         {
             outSizeResult = 0;
             var log = new Log();
-            var bExist_ServerCertValidationCheckErrorr = false;
+            var bExist_ServerCertValidationCheckError = false;
             try
             {
                 var initResult = LogWork.Instance.Init();
@@ -108,7 +108,7 @@ namespace keymanagerScep
                 var config = new ScepCertConfig
                 {
                     Subject = inputWorker.Subject,
-                    scepCert = rsaCryptoServiceProvider,
+                    Rsa = rsaCryptoServiceProvider,
                     KeyUsage = inputWorker.KeyUsage,
                     IpAddress = inputWorker.SubjectAlternativeNames.IpAddress,
                     RFC822Name = inputWorker.SubjectAlternativeNames.Rfc822Name,
@@ -131,7 +131,7 @@ namespace keymanagerScep
                         // 改ざんチェックエラー(サーバー証明書チェックエラー)」を返却します。
                         if (inputWorker.CheckServerCert && sslPolicyErrors != SslPolicyErrors.None)
                         {
-                            bExist_ServerCertValidationCheckErrorr = true;
+                            bExist_ServerCertValidationCheckError = true;
                             log.Output("Detect error of server certificate validation.");
                             return false;
                         }
@@ -151,7 +151,7 @@ namespace keymanagerScep
 
                     if (res != Error.Success)
                     {
-                        if (bExist_ServerCertValidationCheckErrorr)
+                        if (bExist_ServerCertValidationCheckError)
                         {
                             return (uint)Error.ServerCertValidationCheckError;
                         }

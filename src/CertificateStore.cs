@@ -20,7 +20,7 @@ namespace keymanagerScep
     {
       var crsaProvider = new RSACryptoServiceProvider(2048);
       var certificateGenerator = new X509V3CertificateGenerator();
-      var serialNumber = new BigInteger("1");
+      var serialNumber = BigInteger.One;
       SelfSignedCertificateKeyPair = DotNetUtilities.GetKeyPair(crsaProvider);
       certificateGenerator.SetSerialNumber(serialNumber);
       certificateGenerator.SetIssuerDN(new X509Name("CN=keymanagerScep"));

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Cms;
 
@@ -35,12 +36,12 @@ namespace keymanagerScep
           mLog?.Output($"Certificate subject: {cert.Subject}");
           foreach (var ext in cert.Extensions)
           {
-            if (ext.Oid.Value == "2.5.29.37")
+            if (ext.Oid.Value == X509Extensions.ExtendedKeyUsage.Id)
             {
               var extKey = (X509EnhancedKeyUsageExtension)ext;
               foreach (var ekuOid in extKey.EnhancedKeyUsages)
               {
-                if (ekuOid.Value == "1.3.6.1.5.5.7.3.2")
+                if (ekuOid.Value == KeyPurposeID.IdKPClientAuth.Id)
                 {
                   this.X509Cert = cert;
                   this.X509Cert.PrivateKey = privateKey;

@@ -130,15 +130,15 @@ namespace keymanagerScep
             if (setting.KeyUsage != 0)
             {
                 var usage = 0;
-                usage |= ((setting.KeyUsage & 0x00000080u) > 0) ? 0x00000080 : 0;
-                usage |= ((setting.KeyUsage & 0x00000040u) > 0) ? 0x00000040 : 0;
-                usage |= ((setting.KeyUsage & 0x00000020u) > 0) ? 0x00000020 : 0;
-                usage |= ((setting.KeyUsage & 0x00000010u) > 0) ? 0x00000010 : 0;
-                usage |= ((setting.KeyUsage & 0x00000008u) > 0) ? 0x00000008 : 0;
-                usage |= ((setting.KeyUsage & 0x00000004u) > 0) ? 0x00000004 : 0;
-                usage |= ((setting.KeyUsage & 0x00000002u) > 0) ? 0x00000002 : 0;
-                usage |= ((setting.KeyUsage & 0x00000001u) > 0) ? 0x00000001 : 0;
-                usage |= ((setting.KeyUsage & 0x00008000u) > 0) ? 0x00008000 : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.DigitalSignature) > 0) ? KeyUsage.DigitalSignature : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.NonRepudiation) > 0) ? KeyUsage.NonRepudiation : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.KeyEncipherment) > 0) ? KeyUsage.KeyEncipherment : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.DataEncipherment) > 0) ? KeyUsage.DataEncipherment : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.KeyAgreement) > 0) ? KeyUsage.KeyAgreement : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.KeyCertSign) > 0) ? KeyUsage.KeyCertSign : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.CrlSign) > 0) ? KeyUsage.CrlSign : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.EncipherOnly) > 0) ? KeyUsage.EncipherOnly : 0;
+                usage |= ((setting.KeyUsage & KeyUsage.DecipherOnly) > 0) ? KeyUsage.DecipherOnly : 0;
                 extOid.Add(X509Extensions.KeyUsage);
                 extValue.Add(new X509Extension(true, new DerOctetString(new Org.BouncyCastle.Asn1.X509.KeyUsage(usage))));
             }

@@ -164,7 +164,7 @@ namespace keymanagerScep
                     var encodeCaCert = System.Convert.FromBase64String(config.caCert);
                     var caX509Cert = new X509CertificateParser().ReadCertificate(encodeCaCert);
                     log.Output("Subject Key Identifier of cs certificate.");
-                    var caSubjectKeyIdentifier = caX509Cert.GetExtensionValue(new DerObjectIdentifier("2.5.29.14"));
+                    var caSubjectKeyIdentifier = caX509Cert.GetExtensionValue(X509Extensions.SubjectKeyIdentifier);
                     if (caSubjectKeyIdentifier == null)
                     {
                         log.Output("Cs certificate does not have subject key identifier.");
@@ -209,7 +209,7 @@ namespace keymanagerScep
                     + @"
 -----"
                     );
-                return 1;
+                return (uint)Error.Unknown;
             }
             finally
             {

@@ -63,11 +63,10 @@ namespace keymanagerScep
         mE_httpStatusCode = statusCode;
         mCookie = webReq.CookieContainer;
 
-        var response = new Response()
+        return new Response()
         {
           Body = base64Data,
         };
-        return response;
       }
       catch (Exception ex)
       {

@@ -211,9 +211,7 @@ namespace keymanagerScep
         /// <param name="providerName">CryptoProvider名</param>
         public int? GetCryptoProviderType(string providerName)
         {
-            var type = (int?)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography\Defaults\Provider\" + providerName, "Type", null);
-
-            return type;
+            return (int?)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography\Defaults\Provider\" + providerName, "Type", null);
         }
 
         /// <summary>

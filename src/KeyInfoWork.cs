@@ -50,9 +50,7 @@ namespace keymanagerScep
                 flags = flags | CspProviderFlags.UseMachineKeyStore;
             }
             var cp = new CspParameters(providerType, providerName) { KeyContainerName = Guid.NewGuid().ToString(), Flags = flags };
-            var result = new RSACryptoServiceProvider((int)keySize, cp);
-
-            return result;
+            return new RSACryptoServiceProvider((int)keySize, cp);
         }
     }
 }

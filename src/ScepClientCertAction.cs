@@ -94,8 +94,7 @@ namespace keymanagerScep
             {
                 return null;
             }
-            Asn1Encodable[] arr = attrs.ToArray();
-            return new DerSet(arr);
+            return new DerSet(attrs.ToArray());
         }
 
         private AttributePkcs GetExtension(CSRSetting setting)

@@ -49,8 +49,7 @@ namespace keymanagerScep
             if (!string.IsNullOrEmpty(this.CN))
                 parts.Add("CN=" + CN);
 
-            var join = string.Join(", ", parts);
-            return join;
+            return string.Join(", ", parts);
         }
 
         public Subject(Dictionary<string, string> subject)

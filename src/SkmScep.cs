@@ -82,7 +82,7 @@ namespace keymanagerScep
                     rsaCryptoServiceProvider = KeyInfoWork.CreateKeyInfo(
                                 inputWorker.KeySize,
                                 inputWorker.CryptoProviderName,
-                                (int)inputWorker.CryptoProviderType,
+                                inputWorker.CryptoProviderType,
                                 inputWorker.UseMachineStore);
 
                     log.Output("Save the RSA parameters to the adjuster computer. PublicKey:" + rsaCryptoServiceProvider.ToXmlString(false));
